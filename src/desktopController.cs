@@ -39,7 +39,7 @@ namespace app.Controllers
 					if (start > 0) filter = filter.And(a => a.create >= start);
 					// The upper bound is pushed 86399 seconds past end, so records on the end date
 					// itself are included.
-					if( end > 0) filter = filter.And(a => a.create < (end + 86399));
+					if( end > 0) filter = filter.And(a => a.create <= (end + 86399));
 					if (!string.IsNullOrEmpty(key))filter = filter.And(a => a.title.Contains(key) || a.content.Contains(key));
 					// The total is counted over the full filter before Skip/Take, so the pager can
 					// show every page while only one page of rows is loaded.
@@ -148,7 +148,7 @@ namespace app.Controllers
 					{
 						Expression<Func<Models.Apply, bool>> filter = a => a.wkey == this._wkey;
 						if (start > 0) filter = filter.And(a => a.create >= start);
-						if (end > 0) filter = filter.And(a => a.create < (end + 86399));
+						if (end > 0) filter = filter.And(a => a.create <= (end + 86399));
 						if (!string.IsNullOrEmpty(key)) filter = filter.And(a => a.title.Contains(key) || a.content.Contains(key) || a.files.Contains(key));
 						pager.total = db.Apply.Count(filter);
 						var list = db.Apply.Where(filter).OrderByDescending(a => a.id).Skip(pager.skip).Take(pager.size).ToList();
@@ -187,7 +187,7 @@ namespace app.Controllers
 						// created through "set" start with state 1.
 						Expression<Func<Models.Topic, bool>> filter = a => a.wkey == this._wkey && a.state == active;
 						if (start > 0) filter = filter.And(a => a.create >= start);
-						if (end > 0) filter = filter.And(a => a.create < (end + 86399));
+						if (end > 0) filter = filter.And(a => a.create <= (end + 86399));
 						if (!string.IsNullOrEmpty(key)) filter = filter.And(a => a.title.Contains(key) || a.content.Contains(key) || a.files.Contains(key));
 						pager.total = db.Topic.Count(filter);
 						var list = db.Topic.Where(filter).OrderByDescending(a => a.id).Skip(pager.skip).Take(pager.size).ToList();
@@ -293,7 +293,7 @@ namespace app.Controllers
 			else if (method =="del")
 			{
 				string id = this.PostRequest("id", "");
-				var model = string.IsNullOrEmpty(id) ? new Models.Topic() { wkey = this._wkey, create = DateTools.GetUnix() } : db.Topic.Where(a => a.id == id && a.wkey == _wkey).FirstOrDefault();
+				var model = db.Topic.Where(a => a.id == id && a.wkey == _wkey).FirstOrDefault();
 				if (model == null)
 				{
 					return Json(new { message = "要删除的记录无效，请重新选择" });

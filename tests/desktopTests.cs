@@ -80,6 +80,7 @@ public class desktopTests(Site site) : IClassFixture<Site>
 		var client = await sign("del", "u1");
 		var id = await save(client, "要删除");
 		Assert.Equal("要删除的记录无效，请重新选择", (string)(await post(await sign("other", "u1"), "del", ("id", id)))["message"]);
+		Assert.Equal("要删除的记录无效，请重新选择", (string)(await post(client, "del", ("id", "")))["message"]);
 		Assert.True((bool)(await post(client, "del", ("id", id)))["success"]);
 		Assert.Equal("数据加载失败", (string)(await post(client, "get", ("id", id)))["message"]);
 	}
@@ -91,13 +92,14 @@ public class desktopTests(Site site) : IClassFixture<Site>
 		using (var db = new MyContext()) { db.User.Add(new User { wkey = "task", id = "u1", name = "张三" }); db.SaveChanges(); }
 		apply("task", "u1", "会议 一", unix(1), "[{\"name\":\"报告 1&2.pdf\",\"url\":\"2026/a b.pdf\"}]");
 		apply("task", "u1", "会议 早", unix(1, -1));
+		apply("task", "u1", "会议 末", unix(10, 86399));
 		apply("task", "u1", "会议 晚", unix(11));
 		apply("task", "u1", "其它", unix(5));
 		apply("task", "u2", "会议 别人", unix(5));
 		apply("task2", "u1", "会议 别处", unix(5));
 		var pager = await get(client, $"/desktop/task?method=pager&page=1&size=10&start={unix(1) * 1000}&end={unix(10) * 1000}&key=%E4%BC%9A%E8%AE%AE");
-		var row = pager["rows"].Single();
-		Assert.Equal("会议 一", (string)row["title"]);
+		Assert.Equal(new[] { "会议 末", "会议 一" }, pager["rows"].Select(a => (string)a["title"]));
+		var row = pager["rows"][1];
 		Assert.Equal("张三", (string)row["uname"]);
 		Assert.Equal(3, (int)row["participants"]);
 		Assert.Equal("/download?title=%E6%8A%A5%E5%91%8A%201%262.pdf&path=2026%2Fa%20b.pdf", (string)row["files"][0]["url"]);
