@@ -9,5 +9,12 @@ using (var db = new Models.MyContext()) db.Database.EnsureCreated();
 web.UseAuthentication();
 web.UseAuthorization();
 web.MapSignIn();
+// The stored files that the pagers link to, under the folder "files" of appsettings.json.
+web.MapGet("/download", (string title, string path) =>
+{
+	var root = Path.GetFullPath(Path.Combine(web.Environment.ContentRootPath, web.Configuration["files"])) + Path.DirectorySeparatorChar;
+	var file = Path.GetFullPath(Path.Combine(root, path));
+	return file.StartsWith(root) && File.Exists(file) ? Results.File(file, null, title) : Results.NotFound();
+}).RequireAuthorization();
 web.MapControllerRoute("default", "{controller=desktop}/{action=enter}/{id?}");
 web.Run();

@@ -10,7 +10,7 @@ public class Site : WebApplicationFactory<Program>
 	protected override void ConfigureWebHost(IWebHostBuilder builder)
 	{
 		builder.UseSetting("ConnectionStrings:default", "Data Source=" + Path.Combine(folder, "test.db"));
-		builder.UseSetting("files", folder);
+		builder.UseSetting("files", Directory.CreateDirectory(Path.Combine(folder, "files")).FullName);
 	}
 }
 
@@ -45,6 +45,7 @@ public class desktopTests(Site site) : IClassFixture<Site>
 	[InlineData("/")]
 	[InlineData("/desktop/task?method=pager")]
 	[InlineData("/desktop/topic?method=get")]
+	[InlineData("/download?title=a&path=b")]
 	public async Task signed_out_goes_to_signin(string url)
 	{
 		var reply = await site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false }).GetAsync(url);
@@ -113,5 +114,18 @@ public class desktopTests(Site site) : IClassFixture<Site>
 		apply("all2", "u1", "别处的申请", unix(3));
 		var row = (await get(client, "/desktop/topic?method=pager&page=1&size=10&active=3"))["rows"].Single();
 		Assert.Equal("别人的申请", (string)row["title"]);
+	}
+
+	[Fact]
+	public async Task download_sends_the_stored_file_under_its_title()
+	{
+		var client = await sign("file", "u1");
+		File.WriteAllText(Path.Combine(site.folder, "files", "a b.txt"), "内容");
+		apply("file", "u1", "附件", unix(2), "[{\"name\":\"报告.txt\",\"url\":\"a b.txt\"}]");
+		var url = (string)(await get(client, $"/desktop/task?method=pager&page=1&size=10&start={unix(2) * 1000}&end={unix(2) * 1000}"))["rows"][0]["files"][0]["url"];
+		var reply = await client.GetAsync(url);
+		Assert.Equal("内容", await reply.Content.ReadAsStringAsync());
+		Assert.Equal("报告.txt", reply.Content.Headers.ContentDisposition.FileNameStar);
+		Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/download?title=a&path=..%2Ftest.db")).StatusCode);
 	}
 }
