@@ -52,6 +52,17 @@ public class desktopTests(Site site) : IClassFixture<Site>
 		Assert.StartsWith("http://localhost/signin?ReturnUrl=", reply.Headers.Location.ToString());
 	}
 
+	[Theory]
+	[InlineData("/", "href=\"/desktop/topic\"")]
+	[InlineData("/desktop/task", "value=\"{0}\" selected")]
+	[InlineData("/desktop/topic", "name=\"participantnames\"")]
+	public async Task pages_render_for_a_signed_in_user(string url, string part)
+	{
+		var now = DateTime.Now;
+		var month = now.ToString("yyyy-MM-01,") + now.AddDays(1 - now.Day).AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd");
+		Assert.Contains(string.Format(part, month), await (await sign("page", "u1")).GetStringAsync(url));
+	}
+
 	[Fact]
 	public async Task topic_set_adds_and_edits()
 	{
