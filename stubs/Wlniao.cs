@@ -1,9 +1,6 @@
 // Stand-in for the Wlniao framework library, which no registry here serves: only the members
 // that this program calls, written from its callers.
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Linq.Expressions;
 using Microsoft.AspNetCore.Mvc;
 

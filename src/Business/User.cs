@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace app.Business
 {
 	public class User
