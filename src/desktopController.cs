@@ -24,10 +24,8 @@ namespace app.Controllers
 			if (method == "pager")
 			{
 				var db = new MyContext();
-				long now = DateTools.GetUnix();
 				var pager = new Pager<object>() { page = GetRequestInt("page"), size = GetRequestInt("size") };
 				string key = GetRequest("key","");
-				int mobile = GetRequestInt("mobile");
 				// The client sends milliseconds and the filter compares whole seconds. A value of
 				// zero or less leaves that bound out of the filter.
 				long start = Wlniao.Convert.ToLong(GetRequest("start", "")) / 1000;
@@ -134,7 +132,6 @@ namespace app.Controllers
 			if (method == "pager")
 			{
 				var db = new MyContext();
-				long now = DateTools.GetUnix();
 				var pager = new Pager<object>() { page = GetRequestInt("page"), size = GetRequestInt("size") };
 				string key = GetRequest("key", "");
 				int active = GetRequestInt("active");
